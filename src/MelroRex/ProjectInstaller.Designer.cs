@@ -1,0 +1,45 @@
+namespace MelroRex
+{
+    using System.ComponentModel;
+    using System.ServiceProcess;
+
+    [RunInstaller(true)]
+    public class ProjectInstaller : System.Configuration.Install.Installer
+    {
+        private System.ComponentModel.IContainer components = null;
+
+        public ProjectInstaller()
+        {
+            InitializeComponent();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.serviceProcessInstaller1 = new System.ServiceProcess.ServiceProcessInstaller();
+            this.serviceInstaller1 = new System.ServiceProcess.ServiceInstaller();
+            this.serviceProcessInstaller1.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
+            this.serviceProcessInstaller1.Password = null;
+            this.serviceProcessInstaller1.Username = null;
+            this.serviceInstaller1.Description = "Helps NordeTia to mangage your NordeTia products";
+            this.serviceInstaller1.DisplayName = "MelroRex";
+            this.serviceInstaller1.ServiceName = "MelroRex";
+            this.serviceInstaller1.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
+            this.Installers.AddRange(new System.Configuration.Install.Installer[] {
+            this.serviceProcessInstaller1,
+            this.serviceInstaller1});
+        }
+
+        private System.ServiceProcess.ServiceProcessInstaller serviceProcessInstaller1;
+        private System.ServiceProcess.ServiceInstaller serviceInstaller1;
+    }
+
+}
