@@ -145,7 +145,7 @@ namespace MelroRex
 
             if (!signature_check_result.wasOk())
             {
-                int errorCode = signature_check_result.getErrorMessage() == "Invalid certificate" ? 1 : 2;
+                int errorCode = signature_check_result.getErrorMessage().StartsWith("Invalid certificate") ? 1 : 2;
                 SendLog("Signature check failed: " + signature_check_result.getErrorMessage());
                 server.SendMessage(errorCode.ToString() + "; " + signature_check_result.getErrorMessage());
                 return;

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace MelroRex.Tests
+{
+    // One service for all install requests, with the inputs that make-inputs.sh makes in its folder.
+    public class InstallService : RunningService
+    {
+        public InstallService()
+        {
+            Run("bash", Path.Combine(Root, "tests/MelroRex.Tests/make-inputs.sh") + " " + Dir);
+            Start();
+            Connect();
+            Receive();
+        }
+    }
+
+    public class InstallTests : IClassFixture<InstallService>
+    {
+        private readonly InstallService service;
+
+        public InstallTests(InstallService service)
+        {
+            this.service = service;
+        }
+
+        private string Input(string name)
+        {
+            return Path.Combine(service.Dir, name);
+        }
+
+        [Fact]
+        public void SignedInstallerRunsSilentlyWithTheArguments()
+        {
+            string installer = Input("zaltebex.exe");
+            Assert.Equal("0; success", service.Request(installer + ";/DIR=x /LOG"));
+            Assert.Contains("Success: installer args: /VERYSILENT /DIR=x /LOG" + Environment.NewLine + " running " + installer + " /VERYSILENT /DIR=x /LOG", service.EventLog());
+        }
+
+        [Fact]
+        public void SignerThatIsNotAllowedIsAnInvalidCertificate()
+        {
+            Assert.StartsWith("1; Invalid certificate. Found: CN=Other Software Ltd", service.Request(Input("other.exe") + ";"));
+        }
+
+        [Theory]
+        [InlineData("installer.exe", "2; Unable to decode certificate")]
+        [InlineData("untrusted.exe", "2; Could not build certificate chain for: CN=Zaltebex Technical Limited")]
+        [InlineData("missing.exe", "2; File not found: ")]
+        public void OtherSignatureFailuresAreCode2(string file, string reply)
+        {
+            Assert.StartsWith(reply, service.Request(Input(file) + ";"));
+        }
+
+        [Fact]
+        public void FailingInstallerIsCode3()
+        {
+            string reply = service.Request(Input("zaltebex.exe") + ";fail");
+            Assert.StartsWith("3; Process exited with error code: 1", reply);
+            Assert.EndsWith(" running " + Input("zaltebex.exe") + " /VERYSILENT fail", reply);
+        }
+    }
+}
