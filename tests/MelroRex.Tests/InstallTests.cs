@@ -56,9 +56,10 @@ namespace MelroRex.Tests
         [Fact]
         public void FailingInstallerIsCode3()
         {
-            string reply = service.Request(Input("zaltebex.exe") + ";fail");
+            string installer = Input("zaltebex.exe");
+            string reply = service.Request(installer + ";fail");
             Assert.StartsWith("3; Process exited with error code: 1", reply);
-            Assert.EndsWith(" running " + Input("zaltebex.exe") + " /VERYSILENT fail", reply);
+            Assert.EndsWith(" running " + installer + " /VERYSILENT fail", reply);
         }
     }
 }
