@@ -1,15 +1,15 @@
 EXE = src/MelroRex/bin/Debug/net48/MelroRex.exe
-STUB = stubs/libadvapi32.so
+STUBS = stubs/libadvapi32.so stubs/libwintrust.so
 
 .PHONY: all build test run
 
-all: build $(STUB)
+all: build $(STUBS)
 
 build:
 	dotnet build src/MelroRex
 
-$(STUB): stubs/advapi32.c
-	gcc -shared -fPIC -o $@ $<
+stubs/lib%.so: stubs/%.c
+	gcc -shared -fPIC -o $@ $< -lcrypto
 
 test: all
 	dotnet test tests/MelroRex.Tests

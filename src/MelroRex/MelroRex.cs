@@ -84,6 +84,42 @@ namespace MelroRex
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool SetServiceStatus(IntPtr handle, ref ServiceStatus serviceStatus);
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct WinTrustFileInfo
+        {
+            public int cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        };
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct WinTrustData
+        {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice;
+            public int fdwRevocationChecks;
+            public int dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
+        };
+
+        private const int WTD_UI_NONE = 2;
+        private const int WTD_REVOKE_NONE = 0;
+        private const int WTD_CHOICE_FILE = 1;
+        private const int WTD_HASH_ONLY_FLAG = 0x200;
+        private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [DllImport("wintrust.dll", ExactSpelling = true)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
 
         private int eventId = 1;
 
@@ -216,6 +252,14 @@ namespace MelroRex
                     {
                         if (certificate.Subject.Contains(allowed))
                         {
+                            // the certificate only names the signer; the signature over the file's contents must hold too
+                            int trust = VerifyFileSignature(executableFile);
+                            if (trust != 0)
+                            {
+                                string error = "Could not verify the signature of: " + executableFile + " | WinVerifyTrust: 0x" + trust.ToString("X8");
+                                SendLog(error);
+                                return MelroRex.Result.fail(error);
+                            }
                             // certificate chain checks out OK and subject is what we're expecting... success!
                             return MelroRex.Result.ok();
                         }
@@ -245,6 +289,32 @@ namespace MelroRex
                 eventLog1.WriteEntry(msg, EventLogEntryType.Error);
                 SendLog(msg);
                 return MelroRex.Result.fail(ex.Message + " | HResult: 0x" + ex.HResult.ToString("X8") + " | Path: " + executableFile);
+            }
+        }
+
+        // Authenticode check of the file's digest and signature; the chain is checked in CheckSignature
+        static private int VerifyFileSignature(string executableFile)
+        {
+            var fileInfo = new WinTrustFileInfo { cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = executableFile };
+            IntPtr pFile = Marshal.AllocHGlobal(fileInfo.cbStruct);
+            Marshal.StructureToPtr(fileInfo, pFile, false);
+            var data = new WinTrustData
+            {
+                cbStruct = Marshal.SizeOf(typeof(WinTrustData)),
+                dwUIChoice = WTD_UI_NONE,
+                fdwRevocationChecks = WTD_REVOKE_NONE,
+                dwUnionChoice = WTD_CHOICE_FILE,
+                pFile = pFile,
+                dwProvFlags = WTD_HASH_ONLY_FLAG
+            };
+            try
+            {
+                return WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, ref data);
+            }
+            finally
+            {
+                Marshal.DestroyStructure(pFile, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(pFile);
             }
         }
 

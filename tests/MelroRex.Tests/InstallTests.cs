@@ -48,6 +48,7 @@ namespace MelroRex.Tests
         [InlineData("installer.exe", "2; Unable to decode certificate")]
         [InlineData("untrusted.exe", "2; Could not build certificate chain for: CN=Zaltebex Technical Limited")]
         [InlineData("missing.exe", "2; File not found: ")]
+        [InlineData("tampered.exe", "2; Could not verify the signature of: ")]
         public void OtherSignatureFailuresAreCode2(string file, string reply)
         {
             Assert.StartsWith(reply, service.Request(Input(file) + ";"));

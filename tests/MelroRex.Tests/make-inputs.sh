@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Makes the install tests' inputs in the folder $1: a tiny installer that prints its arguments and
 # exits 1 when one is "fail", a CA that Mono trusts (in $XDG_CONFIG_HOME), one it does not, and
-# copies of the installer signed under them.
+# copies of the installer signed under them, one of them changed after signing.
 set -euo pipefail
 cd "$1"
 cat > installer.cs <<'CS'
@@ -32,3 +32,4 @@ certmgr -add -c Trust trusted-ca.crt
 signed "Zaltebex Technical Limited" trusted-ca zaltebex
 signed "Other Software Ltd" trusted-ca other
 signed "Zaltebex Technical Limited" untrusted-ca untrusted
+perl -0777 -pe 's/a\0r\0g\0s/A\0R\0G\0S/' zaltebex.exe > tampered.exe
