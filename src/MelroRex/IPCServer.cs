@@ -128,6 +128,16 @@ namespace MelroRex
                             uint messageSize = BitConverter.ToUInt32(chars, 4);
                             if (header == magicMessageHeader)
                             {
+                                // a message longer than one read: take the rest of it before decoding
+                                if (chars.Length < messageSize + 8)
+                                {
+                                    Array.Resize(ref chars, (int)messageSize + 8);
+                                }
+                                int read;
+                                while (i < messageSize + 8 && (read = stream.Read(chars, i, (int)messageSize + 8 - i)) != 0)
+                                {
+                                    i += read;
+                                }
                                 string message = System.Text.Encoding.UTF8.GetString(chars, 8, (int)messageSize);
                                 
                                 log.WriteEntry("Received message: " + message);

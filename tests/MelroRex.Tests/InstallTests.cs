@@ -34,8 +34,9 @@ namespace MelroRex.Tests
         public void SignedInstallerRunsSilentlyWithTheArguments()
         {
             string installer = Input("zaltebex.exe");
-            Assert.Equal("0; success", service.Request(installer + ";/DIR=x /LOG"));
-            Assert.Contains("Success: installer args: /VERYSILENT /DIR=x /LOG" + Environment.NewLine + " running " + installer + " /VERYSILENT /DIR=x /LOG", service.EventLog());
+            string arguments = "/DIR=" + new string('x', 600) + " /LOG";
+            Assert.Equal("0; success", service.Request(installer + ";" + arguments));
+            Assert.Contains("Success: installer args: /VERYSILENT " + arguments + Environment.NewLine + " running " + installer + " /VERYSILENT " + arguments, service.EventLog());
         }
 
         [Fact]
