@@ -6,6 +6,7 @@
  * signer's signature over it holds; the chain's trust is left to the caller, as that flag does.
  * Mono finds it as libwintrust.so on LD_LIBRARY_PATH.
  */
+#include <iconv.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -48,28 +49,11 @@ static char *utf8(const uint16_t *path)
     size_t n = 0;
     while (path[n])
         n++;
-    char *text = malloc(3 * n + 1), *out = text;
-    for (size_t i = 0; i < n; i++) {
-        uint32_t c = path[i];
-        if (c >= 0xD800 && c < 0xDC00 && path[i + 1] >= 0xDC00 && path[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (path[++i] - 0xDC00);
-        if (c < 0x80) {
-            *out++ = c;
-        } else if (c < 0x800) {
-            *out++ = 0xC0 | c >> 6;
-            *out++ = 0x80 | (c & 0x3F);
-        } else if (c < 0x10000) {
-            *out++ = 0xE0 | c >> 12;
-            *out++ = 0x80 | (c >> 6 & 0x3F);
-            *out++ = 0x80 | (c & 0x3F);
-        } else {
-            *out++ = 0xF0 | c >> 18;
-            *out++ = 0x80 | (c >> 12 & 0x3F);
-            *out++ = 0x80 | (c >> 6 & 0x3F);
-            *out++ = 0x80 | (c & 0x3F);
-        }
-    }
-    *out = 0;
+    size_t in_left = 2 * n, out_left = 4 * n + 1;
+    char *in = (char *)path, *text = calloc(out_left, 1), *out = text;
+    iconv_t utf16 = iconv_open("UTF-8", "UTF-16LE");
+    iconv(utf16, &in, &in_left, &out, &out_left);
+    iconv_close(utf16);
     return text;
 }
 
