@@ -91,11 +91,9 @@ namespace MelroRex
             try
             {
                 int randomPort = GetFreePort(49152, 65535);
-                string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 string portFile = Path.Combine(portFilePath, portFileName);
                 log.WriteEntry("portfile: " + portFile);
                 FileWriter.WriteIntegerToFile(randomPort, portFile);
-                IPAddress localAddr = IPAddress.Parse("127.0.0.1");
                 lock (serverLock)
                 {
                     server = new TcpListener(localAddr, randomPort);
