@@ -90,13 +90,13 @@ namespace MelroRex
         {
             try
             {
-                int randomPort = GetFreePort(49152, 65535);
+                int port = GetFreePort(49152, 65535);
                 string portFile = Path.Combine(portFilePath, portFileName);
                 log.WriteEntry("portfile: " + portFile);
-                FileWriter.WriteIntegerToFile(randomPort, portFile);
+                FileWriter.WriteIntegerToFile(port, portFile);
                 lock (serverLock)
                 {
-                    server = new TcpListener(localAddr, randomPort);
+                    server = new TcpListener(localAddr, port);
                     // Start listening for client requests.
                     server.Start();
                 }
