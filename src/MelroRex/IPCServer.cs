@@ -102,7 +102,7 @@ namespace MelroRex
                 }
 
                 // Buffer to store the response bytes.
-                byte[] chars = new byte[512];
+                byte[] bytes = new byte[512];
 
                 while (true)
                 {
@@ -118,25 +118,25 @@ namespace MelroRex
 
                     // Loop to receive all the data sent by the client.
                     int i;
-                    while ((i = stream.Read(chars, 0, chars.Length)) != 0)
+                    while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
                     {
                         if (i > 8)
                         {
-                            uint header = BitConverter.ToUInt32(chars, 0);
-                            uint messageSize = BitConverter.ToUInt32(chars, 4);
+                            uint header = BitConverter.ToUInt32(bytes, 0);
+                            uint messageSize = BitConverter.ToUInt32(bytes, 4);
                             if (header == magicMessageHeader)
                             {
                                 // a message longer than one read: take the rest of it before decoding
-                                if (chars.Length < messageSize + 8)
+                                if (bytes.Length < messageSize + 8)
                                 {
-                                    Array.Resize(ref chars, (int)messageSize + 8);
+                                    Array.Resize(ref bytes, (int)messageSize + 8);
                                 }
                                 int read;
-                                while (i < messageSize + 8 && (read = stream.Read(chars, i, (int)messageSize + 8 - i)) != 0)
+                                while (i < messageSize + 8 && (read = stream.Read(bytes, i, (int)messageSize + 8 - i)) != 0)
                                 {
                                     i += read;
                                 }
-                                string message = System.Text.Encoding.UTF8.GetString(chars, 8, (int)messageSize);
+                                string message = System.Text.Encoding.UTF8.GetString(bytes, 8, (int)messageSize);
                                 
                                 log.WriteEntry("Received message: " + message);
                                 // Invoke the message handler if it's been set and the message is valid
