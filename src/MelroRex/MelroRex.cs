@@ -428,7 +428,7 @@ namespace MelroRex
         protected override void OnStart(string[] args)
         {
             string currentVersion = GetVersion();
-            eventLog1.WriteEntry("OnStart called - service starting. Version: " + currentVersion, EventLogEntryType.Information, 1);
+            eventLog1.WriteEntry("OnStart called - service starting. Version: " + currentVersion, EventLogEntryType.Information, eventId);
 
             var t = new Thread(server.run);
             t.Start();
